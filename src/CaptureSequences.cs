@@ -817,10 +817,7 @@ namespace Imaging.Utility
                 {
                     foreach (XmlNode node in GlobalSeqXMLDoc.DocumentElement.ChildNodes[i].ChildNodes)
                     {
-                        // Any child whose text equals seqName counts, not only Name. A sequence
-                        // whose Layout or VideoSource text equals this name would be removed in
-                        // place of the intended one.
-                        if (node.InnerText == seqName)
+                        if (node.Name == "Name" && node.InnerText == seqName)
                         {
                             nodeToBeRemoved = node.ParentNode;
                             setToRemove = true;
@@ -901,9 +898,7 @@ namespace Imaging.Utility
                     {
                         foreach (XmlNode node in GlobalSeqXMLDoc.DocumentElement.ChildNodes[i].ChildNodes)
                         {
-                            // As in DeleteWholeSequence, any child whose text equals the old name
-                            // is renamed, not only the Name element.
-                            if (node.InnerText == oldSeqName)
+                            if (node.Name == "Name" && node.InnerText == oldSeqName)
                             {
                                 node.InnerText = newSeqName;
                                 cutLoop = true;
@@ -1260,9 +1255,7 @@ namespace Imaging.Utility
                     sequenceElement.AppendChild(CreateXMLElement(XmlFileToExport, "HorizontalGuideLines", seq.HorizontalGuideLines));
                     sequenceElement.AppendChild(CreateXMLElement(XmlFileToExport, "VerticalGuideLines", seq.VerticalGuideLines));
                     sequenceElement.AppendChild(CreateXMLElement(XmlFileToExport, "CropLater", seq.CropLater.ToString()));
-                    // Throws NullReferenceException if TwainSource is null; the other string
-                    // fields are passed straight through.
-                    sequenceElement.AppendChild(CreateXMLElement(XmlFileToExport, "TwainSource", seq.TwainSource.ToString()));
+                    sequenceElement.AppendChild(CreateXMLElement(XmlFileToExport, "TwainSource", seq.TwainSource));
                     sequenceElement.AppendChild(CreateXMLElement(XmlFileToExport, "VideoSource", seq.VideoSource));
                     sequenceElement.AppendChild(CreateXMLElement(XmlFileToExport, "AutoLoad", seq.AutoLoad.ToString()));
                     sequenceElement.AppendChild(CreateXMLElement(XmlFileToExport, "LiveMonitor", seq.LiveMonitor.ToString()));

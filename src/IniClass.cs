@@ -27,7 +27,7 @@ namespace Imaging.Utility
         private static extern int GetPrivateProfileString(string section, string key, string def, StringBuilder retval, int size, string filePath);
 
         [DllImport("kernel32", CharSet = CharSet.Auto, SetLastError = true)]
-        private static extern int GetPrivateProfileSection(string section, char[] retval, int size, string filepath);
+        private static extern int GetPrivateProfileSection(string section, [Out] char[] retval, int size, string filepath);
 
         private string _localPath = "";
         private string _fileName = "";

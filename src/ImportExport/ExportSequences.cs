@@ -381,7 +381,7 @@ namespace Imaging.Utility.ImportExport
                     unzipop.Destination = TempPath;
                     unzipop.UnZip();
 
-                    ImportTempPathXMLFile = TempPath + @"\ExportImportSequences.xml";
+                    ImportTempPathXMLFile = Path.Combine(TempPath, "ExportImportSequences.xml");
 
                     importList = sequences.LoadImportSequences(ImportTempPathXMLFile);
                 }
