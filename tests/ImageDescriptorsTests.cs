@@ -11,7 +11,6 @@ namespace Imaging.Utility.Tests
     public class ImageDescriptorsTests
     {
         private readonly string xmlPath;
-        private readonly IniClass ini = new IniClass("dolphin.ini");
 
         public ImageDescriptorsTests()
         {
@@ -104,10 +103,11 @@ namespace Imaging.Utility.Tests
         [Fact]
         public void AFullIniSectionReplacesTheResourceDefaults()
         {
-            for (int id = 1; id <= 56; id++)
-                ini.IniWriteValue("ImageDescriptors", "Slot " + id, id + ",0,0,800,600,Label " + id, false);
-            try
+            using (IniKeys keys = new IniKeys("dolphin.ini"))
             {
+                for (int id = 1; id <= 56; id++)
+                    keys.Add("ImageDescriptors", "Slot " + id, id + ",0,0,800,600,Label " + id);
+
                 ImageDescriptors descriptors = new ImageDescriptors();
                 Assert.True(descriptors.LoadDescriptors());
 
@@ -117,11 +117,6 @@ namespace Imaging.Utility.Tests
                 Assert.Equal((int)ImageDisplayTypes.MammoStereoscopic, item.Type);
                 Assert.Equal((int)LinearView.VisualizationToolsV2, item.View);
                 Assert.Equal(800, item.Width);
-            }
-            finally
-            {
-                for (int id = 1; id <= 56; id++)
-                    ini.IniWriteValue("ImageDescriptors", "Slot " + id, null, false);
             }
         }
     }

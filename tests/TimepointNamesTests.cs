@@ -10,11 +10,7 @@ namespace Imaging.Utility.Tests
         public void LoadsFromTheIniThenAddsMovesAndRemovesInTheXml()
         {
             string working = Working.UseNew("timepoints");
-            IniClass ini = new IniClass("misario.ini");
-            ini.IniWriteValue("History", "TP.0", "Current", false);
-            ini.IniWriteValue("History", "TP.1", "Initial", false);
-            ini.IniWriteValue("History", "TP.2", "Progress", false);
-            try
+            using (new IniKeys("misario.ini").Add("History", "TP.0", "Current").Add("History", "TP.1", "Initial").Add("History", "TP.2", "Progress"))
             {
                 TimepointNames names = new TimepointNames();
                 Assert.True(names.LoadTimepointNames());
@@ -35,11 +31,6 @@ namespace Imaging.Utility.Tests
                 XmlDocument doc = new XmlDocument();
                 doc.Load(Path.Combine(working, @"Data\TimepointNames", "TimepointNames.xml"));
                 Assert.Equal("<TP.1>Final</TP.1><TP.2>Initial</TP.2>", doc.DocumentElement.InnerXml);
-            }
-            finally
-            {
-                foreach (string key in new[] { "TP.0", "TP.1", "TP.2" })
-                    ini.IniWriteValue("History", key, null, false);
             }
         }
     }
