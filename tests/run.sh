@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
-pg_isready -q -h localhost || pg_ctlcluster 15 main start
+pg_isready -q -h localhost || pg_ctlcluster $(pg_lsclusters -h | head -n 1 | cut -d " " -f 1,2) start
 for i in $(seq 30); do pg_isready -q -h localhost && break; sleep 1; done
 su postgres -c "psql -q -v ON_ERROR_STOP=1" <<'SQL'
 SELECT 'CREATE ROLE imaging LOGIN PASSWORD ''imaging''' WHERE NOT EXISTS (SELECT FROM pg_roles WHERE rolname = 'imaging')\gexec
