@@ -57,8 +57,7 @@ namespace Imaging.Utility.Licensing
         /// </summary>
         public MisarioLicensePoint LicensePointFromString(string point)
         {
-            MisarioLicensePoint result;
-            return Enum.TryParse(point, out result) && Enum.IsDefined(typeof(MisarioLicensePoint), point) ? result : MisarioLicensePoint.NoLicensedItem;
+            return Enum.IsDefined(typeof(MisarioLicensePoint), point) ? (MisarioLicensePoint)Enum.Parse(typeof(MisarioLicensePoint), point) : MisarioLicensePoint.NoLicensedItem;
         }
 
         public LicensedItemStatus GetLicensedItem(MisarioLicensePoint point)
