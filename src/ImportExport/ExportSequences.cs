@@ -169,7 +169,7 @@ namespace Imaging.Utility.ImportExport
                             lbStatus.Text = "Capture Sequence " + selectedSeqName + " is successfully exported to \r\n'" + GlobalImportExportSequencesXMLPath + "' file.";
                             if (File.Exists(GlobalImportExportSequencesXMLPath)) //Delete the XML file if it exists
                                 File.Delete(GlobalImportExportSequencesXMLPath);
-                            System.Diagnostics.Process.Start("explorer.exe", GlobalImportExportSequencesPath);
+                            System.Diagnostics.Process.Start("explorer.exe", "\"" + GlobalImportExportSequencesPath + "\"");
                         }
                         catch (Exception ee)
                         {
@@ -228,7 +228,7 @@ namespace Imaging.Utility.ImportExport
                             zipop.Zip();
                             lbStatus.Visible = true;
                             lbStatus.Text = "Capture Sequence " + selectedSeqName + " is successfully exported to \r\n'" + GlobalImportExportSequencesXMLPath + "' file.";
-                            System.Diagnostics.Process.Start("explorer.exe", GlobalImportExportSequencesPath);
+                            System.Diagnostics.Process.Start("explorer.exe", "\"" + GlobalImportExportSequencesPath + "\"");
                         }
                         catch (Exception ee)
                         {
