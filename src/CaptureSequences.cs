@@ -155,10 +155,9 @@ namespace Imaging.Utility
 				// Now change the xml file with updated list
 				if(System.IO.File.Exists(GlobalSequencesXMLPath ))
 				{
-					// File.Copy without overwrite throws if a backup is left over from an earlier
-					// run. The catch would then delete the live file and move that older backup
-					// into its place.
-					System.IO.File.Copy(GlobalSequencesXMLPath, GlobalBackupSeqXMLPath);
+					// Overwrites a backup left over from an earlier run, so the backup is always
+					// the live file as it was before this reorder.
+					System.IO.File.Copy(GlobalSequencesXMLPath, GlobalBackupSeqXMLPath, true);
 
 					XmlDocument GlobalSeqXMLDoc = new XmlDocument();
 					using( XmlReader r = XmlReader.Create( GlobalSequencesXMLPath ) )
@@ -593,6 +592,7 @@ namespace Imaging.Utility
             catch (System.IO.IOException ie)
             {
                 Console.WriteLine("{0}: Specified file is used by another process.", ie.GetType().Name);
+                throw;
             }
             catch (Exception e)
             {
@@ -1016,12 +1016,11 @@ namespace Imaging.Utility
             List<string> SeqNamesList = new List<string>();
             try
             {
-                // Checks the global store rather than the file being imported. The message is
-                // shown, but loading still goes ahead and throws for a missing path, which lands
-                // in the catch.
-                if (!File.Exists(XMLFilePath) || !IsValidXML())
+                // A file that does not parse is reported by the catch below.
+                if (!File.Exists(XMLFilePath))
                 {
                     MessageBox.Show(XMLFilePath + " does not exist. Please select a valid XML file to import.");
+                    return SeqNamesList;
                 }
 
                 XmlDocument GlobalSeqXMLDoc = new XmlDocument();
@@ -1137,9 +1136,8 @@ namespace Imaging.Utility
                     // reports failure even though the sequence has already been saved.
                     foreach (XmlNode node in layoutsNode.ChildNodes)
                     {
-                        // Prefix match, so layout "A" also matches an entry for "AB" if that entry
-                        // comes first.
-                        if (node.InnerText.StartsWith(layoutName))
+                        // The entry's first field is its layout name.
+                        if (node.InnerText.Split(',')[0] == layoutName)
                         {
                             layoutFormat = node.InnerText;
                             ini.IniWriteValue("Layouts", layoutName, node.InnerText, false);
@@ -1563,14 +1561,13 @@ namespace Imaging.Utility
                 XmlFileToExport.Load(GlobalSequencesXMLPath);
 
                 List<string> seqToRemove = new List<string>();
-                // Removes each Names entry that has no CaptureSequence. Lookup by "NameN" with N =
-                // i+1 assumes element names still follow list positions, which ReorderSequences
-                // and CreateSequencesXML keep but other additions may not.
+                // Removes each Names entry that has no CaptureSequence. The entry is looked up by
+                // its text, since deletions can leave gaps or repeats in the NameN numbering.
                 for (int i = 0; i < SequenceNamesList.Count; i++)
                 {
                     if (CaptureSequenceList.ContainsKey(CAPSEQUENCES + SequenceNamesList[i]) == false)
                     {
-                        XmlNode remnode = XmlFileToExport.SelectSingleNode("/Sequences/Names/Name" + (i + 1).ToString());
+                        XmlNode remnode = XmlFileToExport.SelectSingleNode("/Sequences/Names/*[.=" + XPathLiteral(SequenceNamesList[i]) + "]");
 
                         if (remnode != null)
                         {
@@ -1724,11 +1721,9 @@ namespace Imaging.Utility
                                 sequenceElement.AppendChild(CreateXMLElement(GlobalSeqXMLDoc, nodeName, sectionValues[key]));
                             }
                         }
-
-                        // Appended inside the key loop, so a sequence with no ini entries is never
-                        // attached to the document.
-                        GlobalSeqXMLDoc.DocumentElement.AppendChild(sequenceElement);
                     }
+
+                    GlobalSeqXMLDoc.DocumentElement.AppendChild(sequenceElement);
 
                     GlobalSeqXMLDoc.Save(GlobalSequencesXMLPath);
                 }
@@ -1742,8 +1737,11 @@ namespace Imaging.Utility
 
                 // On failure the partly written file is removed, so the next load tries the
                 // rebuild again.
-                File.SetAttributes(GlobalSequencesXMLPath, FileAttributes.Normal);
-                File.Delete(GlobalSequencesXMLPath);
+                if (File.Exists(GlobalSequencesXMLPath))
+                {
+                    File.SetAttributes(GlobalSequencesXMLPath, FileAttributes.Normal);
+                    File.Delete(GlobalSequencesXMLPath);
+                }
 
             }
 

@@ -523,8 +523,11 @@ namespace Imaging.Utility
 				
 				// The read-only attribute is cleared first because File.Delete fails on a
 				// read-only file. The next load then starts again from an empty file.
-				File.SetAttributes(GlobalDescriptorXMLPath, FileAttributes.Normal);
-				File.Delete(GlobalDescriptorXMLPath);
+				if (File.Exists(GlobalDescriptorXMLPath))
+				{
+					File.SetAttributes(GlobalDescriptorXMLPath, FileAttributes.Normal);
+					File.Delete(GlobalDescriptorXMLPath);
+				}
 			}
 			return returnValue;
 		}
@@ -587,9 +590,8 @@ namespace Imaging.Utility
 		private void RenameDescriptor(int type, int view, string newDescriptor)
 		{
             string key = type.ToString() + view.ToString();
-            string oldDescriptor = string.Empty;
-            // An unknown key still updates the file: the old name is then empty, so the first
-            // empty child in each object is set to the new name.
+            string oldDescriptor = null;
+            // An unknown key leaves the file as it is: no Name matches a null old name.
             if (DescriptorList.ContainsKey(key))
             {
                 oldDescriptor = DescriptorList[key].Descriptor;
@@ -615,7 +617,7 @@ namespace Imaging.Utility
 						foreach (XmlNode xNode in descriptorObject.ChildNodes)
 						{
 							/* Check a match with existing xml value */
-							if (xNode.InnerText == oldDescriptor)
+							if (xNode.Name == "Name" && xNode.InnerText == oldDescriptor)
 							{
 								xNode.InnerText = newDescriptor;
 								break;

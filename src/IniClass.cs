@@ -112,7 +112,7 @@ namespace Imaging.Utility
         {
             get
             {
-                if (_localPath != "")
+                if (File.Exists(_localPath))
                     return true;
                 return false;
             }
@@ -163,6 +163,8 @@ namespace Imaging.Utility
                 int bufferMax = _bufferSize;
                 for (int ini = 0; ini < 2; ini++)
                 {
+                    // keys read from this file; a key of the local file overrides the global one
+                    List<string> fileKeys = new List<string>();
                     char[] value = new char[bufferMax];
                     if (ini == 0)
                     {
@@ -183,7 +185,7 @@ namespace Imaging.Utility
                             string sIt = new string(value, offSet, i-offSet);
                             if (sIt.Trim().Length == 0)
                                 break;
-                            string[] keyValue = sIt.Split('=');
+                            string[] keyValue = sIt.Split(new char[] { '=' }, 2);
                             if (keyValue.Length < 2)
                             {
                                 // move the offset to the position after the nextmost \0 char.
@@ -192,9 +194,12 @@ namespace Imaging.Utility
                             }
                             else
                             {
-                                string key = keyValue[0];
-                                if (!string.IsNullOrEmpty(keyValue[0]) && !global.ContainsKey(key))
-                                    global.Add(key, keyValue[1]);
+                                string key = keepKeyCase ? keyValue[0] : keyValue[0].ToLower();
+                                if (!string.IsNullOrEmpty(keyValue[0]) && !fileKeys.Contains(key))
+                                {
+                                    global[key] = keyValue[1];
+                                    fileKeys.Add(key);
+                                }
                                 offSet = i + 1;
                             }
                         }
@@ -209,8 +214,13 @@ namespace Imaging.Utility
         {
             char[] value = new char[_bufferSize];
             GetPrivateProfileSection(section, value, _bufferSize, _localPath);
-            string sValue = new string(value);
-            return (sValue.ToLower().IndexOf(key.ToLower() + "=") != -1);
+            // each entry of the section is "key=value", ended by a \0
+            foreach (string entry in new string(value).Split('\0'))
+            {
+                if (entry.ToLower().StartsWith(key.ToLower() + "="))
+                    return true;
+            }
+            return false;
         }
     }
 }

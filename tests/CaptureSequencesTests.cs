@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using System.Xml;
 using Imaging.Types;
 using Xunit;
@@ -85,7 +86,14 @@ namespace Imaging.Utility.Tests
             sequences.UpdateCaptureSequenceNodeValue("New", "Layout=Tri");
             sequences.UpdateCaptureSequenceNodeValue("New", "OneClick=0");
             sequences.RenameSequenceName("Ortho", "Renamed");
+            // a backup left over from an earlier run
+            File.WriteAllText(Path.Combine(working, @"Data\CaptureSequences", "SequencesBackup.xml"), "<Sequences><Names /></Sequences>");
+            // closes the message box that a failed reorder shows
+            Timer answer = new Timer { Interval = 200 };
+            answer.Tick += (sender, e) => Application.OpenForms.Cast<Form>().ToList().ForEach(form => form.Close());
+            answer.Start();
             sequences.ReorderSequences(0, 2);
+            answer.Stop();
 
             Assert.True(sequences.LoadSequences());
             Assert.Equal(new[] { "Renamed", "Braces", "New" }, Enumerable.Range(0, 3).Select(sequences.GetSequenceName));
@@ -111,6 +119,14 @@ namespace Imaging.Utility.Tests
             Assert.Null(sequences.LoadCaptureSequenceValues("Capture Sequence Gone").Name);
             Assert.Equal(2, sequences.GetSequenceNameCount());
             Assert.Equal(2, LoadStore().SelectNodes("/Sequences/Names/*").Count);
+
+            // after a deletion the new name's element repeats the one before it
+            sequences.DeleteWholeSequence("Renamed");
+            sequences.AddSequenceName("Gone");
+            sequences.DeleteCaptureSequenceNode("Gone");
+            Assert.True(sequences.LoadSequences());
+            Assert.Equal("Braces", LoadStore().SelectSingleNode("/Sequences/Names/*").InnerText);
+            Assert.Equal(1, sequences.GetCaptureSequencesCount());
         }
 
         [Fact]
@@ -124,6 +140,7 @@ namespace Imaging.Utility.Tests
 
             CaptureSequence ortho = sequences.LoadCaptureSequenceValues("Capture Sequence Ortho");
             sequences.ExportCaptureSequenceNode("Ortho", ortho, exportPath);
+            sequences.ExportLayoutNode("QuadWide", "QuadWide,4,4", exportPath);
             sequences.ExportLayoutNode("Quad", "Quad,2,2", exportPath);
             sequences.ExportWholeCaptureSequence("Legacy", exportPath);
             sequences.ExportLayoutNode("Tri", "Tri,1,3", exportPath);

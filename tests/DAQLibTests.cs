@@ -31,6 +31,12 @@ namespace Imaging.Utility.Tests
 
             Assert.Equal(Path.Combine(folder, "out", "jaw.stl"), decrypted);
             Assert.Equal(content, File.ReadAllBytes(decrypted));
+
+            // a file without an extension, whose last line is longer than an extension
+            string plain = Path.Combine(folder, "jaw");
+            File.WriteAllBytes(plain, content);
+            Assert.True(DAQLib.Encrypt(encrypted, plain));
+            Assert.Equal(content, File.ReadAllBytes(DAQLib.Decrypt(encrypted, Path.Combine(folder, "out", "plain.out"))));
         }
 
         [Fact]

@@ -74,6 +74,7 @@ namespace Imaging.Utility.Tests
                 Choose(dialog, "Legacy", "btnImportExport");
                 Assert.Equal(new[] { "ExportImportSequences.xml", "Tri.dlt" }, ZipEntries("Legacy.zip"));
                 Assert.StartsWith("Capture Sequence Legacy is successfully exported", Control<Label>(dialog, "lbStatus").Text);
+                Assert.Equal(new[] { "Legacy.zip", "Ortho.zip" }, Directory.GetFileSystemEntries(exportFolder).Select(Path.GetFileName).OrderBy(name => name));
             }
         }
 

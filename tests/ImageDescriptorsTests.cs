@@ -58,11 +58,15 @@ namespace Imaging.Utility.Tests
             descriptors.LoadDescriptors();
 
             descriptors.SetImageDescriptor("MRA", "Angio");
+            // slot 53's label is "MSP" too, and stays so
+            descriptors.SetImageDescriptor("MSP", "Midline");
             descriptors.RenameImageDescriptor((int)ImageDisplayTypes.CT, (int)LinearView.QuadView, "Chest front");
             ImageDescriptors.SetImageDescriptor((int)ImageDisplayTypes.MRI, (int)LinearView.TriView, "Knee");
 
             Assert.True(new ImageDescriptors().LoadDescriptors());
             Assert.Equal("Angio", descriptors.GetImageDescriptor(1));
+            Assert.Equal("Midline", descriptors.GetImageDescriptor(2));
+            Assert.Equal("MSP", descriptors.GetImageDescriptorItem(52).Label);
             Assert.Equal("Chest front", ImageDescriptors.GetImageDescriptor((int)ImageDisplayTypes.CT, (int)LinearView.QuadView));
             Assert.Equal("Knee", descriptors.GetImageDescriptor(42));
             Assert.Equal(56, LoadXml().DocumentElement.ChildNodes.Count);

@@ -24,8 +24,8 @@ namespace Imaging.Utility.Tests
             ini.IniWriteValue("New Section", "key", "value", false);
 
             Assert.Equal(new Dictionary<string, string> { { "Images", "/data/img" }, { "export", "/data/export" }, { "Added", "yes" } },
-                         ini.IniReadSection("Paths"));
-            Assert.Equal(ini.IniReadSection("Paths"), ini.IniReadSection("Paths", true));
+                         ini.IniReadSection("Paths", true));
+            Assert.Equal(new[] { "images", "export", "added" }, ini.IniReadSection("Paths").Keys);
             Assert.Equal("value", new IniClass("IniClassTest.ini").IniReadValue("New Section", "key", ""));
             Assert.Empty(ini.IniReadSection("NoSection"));
 
@@ -37,13 +37,14 @@ namespace Imaging.Utility.Tests
         [Fact]
         public void ReadsKeysMissingFromTheLocalIniFromTheGlobalIni()
         {
-            File.WriteAllText(globalPath, "[Shared]\nServer=global-server\nPort=1\n");
-            File.WriteAllText(localPath, "[Environment]\nCommon=" + globalPath + "\n[Shared]\nPort=2\n");
+            File.WriteAllText(globalPath, "[Shared]\nServer=global-server\nPort=1\nConnection=Host=db;Port=5\n");
+            File.WriteAllText(localPath, "[Environment]\nCommon=" + globalPath + "\n[Shared]\nPort=2\nBackupServer=local\n");
             IniClass ini = new IniClass("IniClassTest.ini");
 
             Assert.Equal("global-server", ini.IniReadValue("Shared", "Server", ""));
             Assert.Equal("2", ini.IniReadValue("Shared", "Port", ""));
-            Assert.Equal(new[] { "Server", "Port" }, ini.IniReadSection("Shared").Keys);
+            Assert.Equal(new Dictionary<string, string> { { "Server", "global-server" }, { "Port", "2" }, { "Connection", "Host=db;Port=5" }, { "BackupServer", "local" } },
+                         ini.IniReadSection("Shared", true));
 
             ini.IniWriteValue("Shared", "Written", "to-global", true);
             ini.IniWriteValue("Shared", "Port", null, false);

@@ -226,8 +226,13 @@ namespace Imaging.Utility.ImportExport
                             zipop.ItemList.Add(new String[] { newXMLPath + @"\*.*" });
                             zipop.Recurse = true;
                             zipop.Zip();
+
+                            Directory.Delete(newXMLPath, true);
+
                             lbStatus.Visible = true;
                             lbStatus.Text = "Capture Sequence " + selectedSeqName + " is successfully exported to \r\n'" + GlobalImportExportSequencesXMLPath + "' file.";
+                            if (File.Exists(GlobalImportExportSequencesXMLPath)) //Delete the XML file if it exists
+                                File.Delete(GlobalImportExportSequencesXMLPath);
                             System.Diagnostics.Process.Start("explorer.exe", "\"" + GlobalImportExportSequencesPath + "\"");
                         }
                         catch (Exception ee)
@@ -308,8 +313,11 @@ namespace Imaging.Utility.ImportExport
             catch (Exception ex)
             {
                 MessageBox.Show(new Form { TopMost = true }, "There is some problem in creating global capture sequences XML file.\nException: " + ex.Message);
-                File.SetAttributes(GlobalImportExportSequencesXMLPath, FileAttributes.Normal);
-                File.Delete(GlobalImportExportSequencesXMLPath); //Delete the XML file if it is not valid. New XML will be created.
+                if (File.Exists(GlobalImportExportSequencesXMLPath))
+                {
+                    File.SetAttributes(GlobalImportExportSequencesXMLPath, FileAttributes.Normal);
+                    File.Delete(GlobalImportExportSequencesXMLPath); //Delete the XML file if it is not valid. New XML will be created.
+                }
             }
             return (isCreated);
         }
@@ -401,7 +409,6 @@ namespace Imaging.Utility.ImportExport
             String dolphin = ini.IniReadValue("Environment", "SYS", @"C:\Dolphin") + @"\dolphin.chm";
             Help.ShowHelp(this, dolphin, HelpNavigator.Topic, @"Dolphin_Imaging_Help/ImageCapture/Exporting_and_Importing_a_Capture_Sequence.htm");
             hevent.Handled = true;
-            base.OnHelpRequested(hevent);
             base.OnHelpRequested(hevent);
         } //OnHelpRequested
     }

@@ -21,7 +21,7 @@ namespace STLEncryptor
         {
             FileStream fssource = null, fsEncrypted = null;
             CryptoStream cryptoStream = null;
-            string fileTempDecrypted;
+            string fileTempDecrypted = null;
             string fileExtension;
 
             try
@@ -80,12 +80,17 @@ namespace STLEncryptor
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                if (fssource != null) fssource.Close();
+                if (fsEncrypted != null) fsEncrypted.Close();
+                if (fileTempDecrypted != null) System.IO.File.Delete(fileTempDecrypted);
                 return false;
             }
         }
 
         public static string Decrypt(string fileNameEncrypted, string fileNameDecrypted)
         {
+            FileStream fsDecrypted = null, fsread = null;
+
             try 
             {
                 byte[] initVectorBytes = Encoding.ASCII.GetBytes(initVector);
@@ -97,9 +102,9 @@ namespace STLEncryptor
                 symmetricKey.Mode = CipherMode.CBC;
                 ICryptoTransform decryptor = symmetricKey.CreateDecryptor(keyBytes, initVectorBytes);
 
-                FileStream fsDecrypted = new FileStream(fileNameDecrypted, System.IO.FileMode.Create, System.IO.FileAccess.Write);
+                fsDecrypted = new FileStream(fileNameDecrypted, System.IO.FileMode.Create, System.IO.FileAccess.Write);
 
-                FileStream fsread = new FileStream(fileNameEncrypted, FileMode.Open, FileAccess.Read);
+                fsread = new FileStream(fileNameEncrypted, FileMode.Open, FileAccess.Read);
 
                 byte[] bytearrayinput = new byte[fsread.Length];
                 fsread.Read(bytearrayinput, 0, bytearrayinput.Length);
@@ -112,19 +117,20 @@ namespace STLEncryptor
                 fsDecrypted.Close();
                 cryptostream.Close();
 
-                // get file extension
+                // get file extension: Encrypt added it after the last line break
                 string fileExtension, fileNewName;
-                IEnumerable<String> lines = System.IO.File.ReadLines(fileNameDecrypted);
-                fileExtension = lines.Last();
+                string text = Encoding.ASCII.GetString(System.IO.File.ReadAllBytes(fileNameDecrypted));
+                int extensionStart = text.LastIndexOf("\r\n", StringComparison.Ordinal);
+                fileExtension = text.Substring(extensionStart + 2);
 
                 if ((fileExtension.Length < 0) || (fileExtension.Length > 6))
                     fileExtension = ".stl";
 
-                // remove the added file-extension at the end of decrypted-file
-                if (fileExtension.Length > 0)
+                // remove the added line break and file-extension at the end of decrypted-file
+                if (extensionStart >= 0)
                 {
                     fsDecrypted = new FileStream(fileNameDecrypted, System.IO.FileMode.Open, System.IO.FileAccess.Write);
-                    fsDecrypted.SetLength(fsDecrypted.Length - fileExtension.Length - 2);
+                    fsDecrypted.SetLength(extensionStart);
                     fsDecrypted.Close();
                 }
 
@@ -137,6 +143,8 @@ namespace STLEncryptor
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                if (fsread != null) fsread.Close();
+                if (fsDecrypted != null) fsDecrypted.Close();
                 string abc = "";
                 return abc;
             }
